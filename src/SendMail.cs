@@ -8,6 +8,11 @@ using System.Net.Mail;
 public static class Launcher
 {
     public const int SuccessCode = 0;
+    public static int Main()
+    {
+        Start();
+        return SuccessCode;
+    }
     public static void Start()
     {
         SendMail c = new SendMail();
@@ -66,9 +71,8 @@ public class SendMail
         {
             _nPortNumber = 25;
         }
-        // Boolean.TryParse accepts only "true" or "false", so the written default "0" always
-        // parses as false.
-        if (!Boolean.TryParse(Utility.GetIniStringCheck(cIniFile, "Settings", "UseSSL", "0"), out _lUseSSL))
+        // Boolean.TryParse accepts only "true" or "false", so the default is written in that form.
+        if (!Boolean.TryParse(Utility.GetIniStringCheck(cIniFile, "Settings", "UseSSL", "false"), out _lUseSSL))
         {
             _lUseSSL = false;
         }
@@ -81,9 +85,8 @@ public class SendMail
         }
 
         string[] parameters = Environment.GetCommandLineArgs();
-        // At least three user arguments are required, e.g. "-s subj file.txt" is rejected later
-        // only if file or recipient is missing, while "file.txt a@b" alone fails here.
-        if (parameters.Length < 4)
+        // At least two user arguments are required, the mail file and the recipient.
+        if (parameters.Length < 3)
         {
             OutputUsage();
             Console.WriteLine("(1) Call was:" + Environment.CommandLine);
