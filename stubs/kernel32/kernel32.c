@@ -84,14 +84,11 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
         find_key(lines, count, section, key, &key_line, &last, &value);
         free_lines(lines, count);
     }
-    const char *result = value ? value : def ? def : "";
+    const char *result = value ? value : def;
     size_t n = strlen(result);
-    if (size == 0) n = 0;
-    else {
-        if (n > size - 1) n = size - 1;
-        memcpy(buffer, result, n);
-        buffer[n] = 0;
-    }
+    if (n > size - 1) n = size - 1;
+    memcpy(buffer, result, n);
+    buffer[n] = 0;
     free(value);
     return (unsigned int)n;
 }
