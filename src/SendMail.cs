@@ -47,11 +47,11 @@ public class SendMail
     public string GetTimeStamp()
     {
         DateTime cDateTime = System.DateTime.Now;
-        double nSecondsFromMidnight = System.DateTime.Now.TimeOfDay.TotalSeconds;
+        double nSecondsFromMidnight = cDateTime.TimeOfDay.TotalSeconds;
 
         // Combines the date, the seconds since midnight and the sender, e.g. "20240101" + "3600.5"
         // + "@" + sender.
-        string cRetVal = cDateTime.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + nSecondsFromMidnight.ToString().Trim() + "@" + _cSender;
+        string cRetVal = cDateTime.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + nSecondsFromMidnight.ToString(CultureInfo.InvariantCulture).Trim() + "@" + _cSender;
 
         return cRetVal;
     }
@@ -150,7 +150,7 @@ public class SendMail
         bool result = true;
         try
         {
-            MailMessage oMessage = new MailMessage();
+            using MailMessage oMessage = new MailMessage();
             oMessage.From = new MailAddress(_cSender);
             oMessage.Subject = _cSubject;
             string[] cRecp = _cRecipient.Split(new char[] { ',', '\u0001' });
@@ -173,7 +173,7 @@ public class SendMail
             oMemStream.Close();
             oMemStream = null;
 
-            SmtpClient smtp = new SmtpClient();
+            using SmtpClient smtp = new SmtpClient();
             smtp.Host = _cServer;
             if (_nPortNumber != 0)
             {
