@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Threading;
 using System.Net.Mail;
@@ -46,7 +45,7 @@ public class SendMail
 
     public string GetTimeStamp()
     {
-        DateTime cDateTime = System.DateTime.Now;
+        DateTime cDateTime = DateTime.Now;
         double nSecondsFromMidnight = cDateTime.TimeOfDay.TotalSeconds;
 
         // Combines the date, the seconds since midnight and the sender, e.g. "20240101" + "3600.5"
