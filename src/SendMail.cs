@@ -104,7 +104,7 @@ public class SendMail
                 // itself falls through to be taken as a positional argument.
                 if (param_ptr < param_count)
                 {
-                    _cSubject = parameters[param_ptr + 1 - 1];
+                    _cSubject = parameters[param_ptr];
                     param_ptr += 1;
                     continue;
                 }
