@@ -168,9 +168,7 @@ public class SendMail
             StreamReader oStreamReader = new StreamReader(oMemStream);
             oMessage.Body = oStreamReader.ReadToEnd();
             oStreamReader.Close();
-            oStreamReader = null;
             oMemStream.Close();
-            oMemStream = null;
 
             using SmtpClient smtp = new SmtpClient();
             smtp.Host = _cServer;

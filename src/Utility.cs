@@ -22,7 +22,6 @@ public static class Utility
         cRetVal = cReturnBuffer.ToString();
         // Surrounding whitespace is removed, so a value made only of spaces reads as empty.
         cRetVal = cRetVal.Trim();
-        cReturnBuffer = null;
 
         return cRetVal;
     }
