@@ -14,12 +14,12 @@ public static class Launcher
     }
     public static void Start()
     {
-        SendMail c = new SendMail();
-        if (c.Initialize())
+        SendMail oSendMail = new SendMail();
+        if (oSendMail.Initialize())
         {
-            c.Process();
+            oSendMail.Process();
         }
-        c.CleanUp();
+        oSendMail.CleanUp();
     }
 }
 public class SendMail

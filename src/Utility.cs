@@ -7,7 +7,7 @@ public static class Utility
     [DllImport("kernel32.dll", EntryPoint = "GetPrivateProfileString", CharSet = CharSet.Ansi)]
     public static extern uint GetPrivateProfileStringSB(string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpBuffer, uint nSize, string lpFileName);
     [DllImport("kernel32.dll", EntryPoint = "WritePrivateProfileString", CharSet = CharSet.Ansi)]
-    public static extern bool WritePrivateProfileString(string lpAppName, string lpKeyname, string lpString, string lpFileName);
+    public static extern bool WritePrivateProfileString(string lpAppName, string lpKeyName, string lpString, string lpFileName);
 
     public static string GetIniString(string cIniName, string cSection, string cKey, string cDefault)
     {
